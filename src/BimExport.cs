@@ -23,7 +23,7 @@ public static partial class BimExport
         (BuiltInCategory.OST_StructuralFraming,    "beam"),
         (BuiltInCategory.OST_StructConnections,    "rebar"),
         (BuiltInCategory.OST_Rebar,                "rebar"),
-        (BuiltInCategory.OST_StructuralTrusses,    "truss"),
+        (BuiltInCategory.OST_StructuralTruss,      "truss"),
         (BuiltInCategory.OST_GenericModel,         "generic"),
         (BuiltInCategory.OST_Ramps,                "ramp"),
         (BuiltInCategory.OST_Stairs,               "stair"),

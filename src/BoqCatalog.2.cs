@@ -20,13 +20,8 @@ namespace WelvoLin.Cpm
     /// </summary>
     public static partial class BoqCatalog
     {
-        private static readonly Guid SCHEMA;
-
         /// <summary>ตาราง BOQ ทั้งหมด — แถวต่อ Category/สาขา.</summary>
         public static readonly List<CatTable> Tables = Load("catalog-boq.json");
-
-        /// <summary>List ตัวเลือกร่วม — อ้างด้วยดัชนีจาก CatField.Counts</summary>
-        public static readonly List<List<string>> Lists = new List<List<string>>();
 
         private static object Val(JsonElement v)
         {

@@ -1,8 +1,11 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using WelvoLin.Parameter;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace WelvoLin.Cpm
 {
@@ -13,36 +16,35 @@ namespace WelvoLin.Cpm
         /// not found if the GUID changes.
         /// </summary>
         static readonly Guid SCHEMA = new Guid("443996EC-C31C-4B61-91B7-8D9B2CEE4F17");
-        /// <summary>
-        /// Each column pairs a key with a header, a column group and the Revit storage type its
-        /// value is kept as. Columns are listed grouped: general, then plant, unit price and pay
-        /// outputs.
-        /// </summary>
-        public static readonly List<CatTable> Tables = new List<CatTable>()
+        /// <summary>อ่านแคตตาล็อก BOQ ที่ฝังมากับ add-in (WelvoLin.Cpm.dll) — ตาราง + ช่องข้อมูลของแต่ละตาราง</summary>
+        static List<CatTable> Load(string name)
         {
-            new CatTable {
-                // The id is the short key for this table; the name is only display text.
-                id = "ConvP",
-                name = "Conventional Pile (2020 Version)",
-                treeNo = "02 03 31",
-                columns = new List<CatTableColumn>{
-                    new CatTableColumn("itemDescription", "Item Description", TableCol.General, StorageType.String),
-                    new CatTableColumn("cptGrade", "Grade"               , TableCol.General, StorageType.String),
-                    new CatTableColumn("pileQty"    , "Qty."             , TableCol.General, StorageType.Integer),
-                    new CatTableColumn("servicePer" , "Services"         , TableCol.General, StorageType.String),
-
-                    new CatTableColumn("eqmtConcrete", "Concrete"     , TableCol.Plant, StorageType.Double,  true),
-                    new CatTableColumn("eqmtSteelRc", "Reinforce Steel", TableCol.Plant, StorageType.Double,  true),
-                    new CatTableColumn("eqmtSteelPs", "Prestress Steel", TableCol.Plant, StorageType.Double),
-                    new CatTableColumn("eqmtStump"  , "Stump Equip."   , TableCol.Plant, StorageType.Double,  true),
-                    new CatTableColumn("eqmtTransport", "Transport Lv.", TableCol.Plant, StorageType.Integer, true),
-                    new CatTableColumn("unitPrice"  , "Unit Price (Mat'l&Plant)", TableCol.UnitPrice, StorageType.Double),
-                    new CatTableColumn("payLimit"   , "Pay (Pay Limit)"   , TableCol.OutputEnd, StorageType.Double),
-                    new CatTableColumn("payNormal"  , "Pay (Normal)"      , TableCol.OutputEnd, StorageType.Double),
-                    new CatTableColumn("payTotal"   , "Total (Pay Limit)" , TableCol.OutputEnd, StorageType.Double),
+            var tables = new List<CatTable>();
+            using (Stream s = typeof(BoqCatalog).Assembly.GetManifestResourceStream(name))
+            using (JsonDocument doc = JsonDocument.Parse(s))
+                foreach (JsonElement t in doc.RootElement.GetProperty("tables").EnumerateArray())
+                {
+                    var table = new CatTable { Key = Text(t, "key"), Label = Text(t, "label"), Group = Text(t, "group"), Cats = Strings(t, "cats") };
+                    // A table without a keyword is never picked automatically.
+                    if (Text(t, "keywordPattern") is string kw) table.KeywordPattern = new Regex(kw, RegexOptions.IgnoreCase);
+                    foreach (JsonElement f in t.GetProperty("fields").EnumerateArray())
+                        table.Fields.Add(new CatField
+                        {
+                            Key = Text(f, "key"), Label = Text(f, "label"), Type = Text(f, "type"), Geometry = Text(f, "geometry"),
+                            Options = Strings(f, "options") ?? new List<string>(), OptionList = Strings(f, "optionList"),
+                            Data = f.TryGetProperty("data", out JsonElement d) ? Val(d) : null,
+                            Cnt = Flag(f, "cnt"), NotApplicable = Flag(f, "notApplicable"), Nominal = Text(f, "nominal"),
+                            Dependencies = Strings(f, "dependencies"),
+                            Counts = f.TryGetProperty("counts", out JsonElement c) ? c.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetInt32()) : null,
+                        });
+                    tables.Add(table);
                 }
-            },
-        };
+            return tables;
+        }
+
+        static string Text(JsonElement o, string k) => o.TryGetProperty(k, out JsonElement v) ? v.GetString() : null;
+        static bool Flag(JsonElement o, string k) => o.TryGetProperty(k, out JsonElement v) && v.ValueKind == JsonValueKind.True;
+        static List<string> Strings(JsonElement o, string k) => o.TryGetProperty(k, out JsonElement v) ? v.EnumerateArray().Select(x => x.GetString()).ToList() : null;
 
         /// <summary>
         /// The outer list is positional: concrete grades come first, then pile sizes. Inserting a

@@ -273,7 +273,7 @@ namespace WelvoLin.Cpm
                 }
                 return box;
             }
-            TextBox t = new TextBox { Dock = DockStyle.Fill, Text = BoqCatalog.Str(v), PlaceholderText = "ใช้ชั้น + ชื่อชนิดในโมเดล", Margin = new Padding(0, 3, 0, 3) };
+            TextBox t = new TextBox { Dock = DockStyle.Fill, Text = BoqCatalog.Str(v), Margin = new Padding(0, 3, 0, 3) };
             t.TextChanged += (s, e) => row[f.Key] = t.Text;
             return t;
         }

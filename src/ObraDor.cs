@@ -7,13 +7,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Windows.Forms;
-using System.Windows.Input;
-using System.Windows.Media.Effects;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
-using Media = System.Windows.Media;
 using TaskDialog = Autodesk.Revit.UI.TaskDialog;
 
 namespace WelvoLin.Cpm

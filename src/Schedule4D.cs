@@ -2,6 +2,8 @@ using Autodesk.Revit.DB;
 
 namespace WelvoLin.Cpm;
 
+public enum TaskState { Done, Progress, Critical, Future }
+
 /// <summary>
 /// จำลอง 4 มิติบน Revit — สีในมุมมอง + ซ่อน/แสดงชิ้นงาน เพื่อเล่นไทม์ไลน์
 /// สถานะคำนวณจากวันที่เทียบกับช่วงเริ่ม–เสร็จของ activity
