@@ -115,8 +115,9 @@ namespace WelvoLin.Cpm
             tabs.SelectedIndexChanged += OnTabChanged;
 
             LoadSelection(uidoc.Selection.GetElementIds());
-            // Switching to the summary tab here also fires OnTabChanged, which builds the summary.
-            if (summary) tabs.SelectedIndex = 1;
+            // Before the form has a handle, switching the tab raises no SelectedIndexChanged, so the
+            // summary is built here.
+            if (summary) { tabs.SelectedIndex = 1; Summary(); }
         }
 
         void LoadSelection(ICollection<ElementId> ids)
@@ -370,9 +371,9 @@ namespace WelvoLin.Cpm
                 if (!agg.TryGetValue(key, out rows)) agg[key] = rows = new List<ElementId>();
                 rows.Add(e.Id);
             }
-            // Ordinal ordering on the key puts every hand-assigned row before the auto: rows and
-            // keeps the order stable between refreshes.
-            foreach (var kv in agg.OrderBy(x => x.Key, StringComparer.Ordinal))
+            // Hand-assigned rows come before the auto: rows; ordinal ordering on the key keeps the
+            // order stable between refreshes.
+            foreach (var kv in agg.OrderBy(x => x.Key.StartsWith("auto:", StringComparison.Ordinal)).ThenBy(x => x.Key, StringComparer.Ordinal))
             {
                 bool auto = kv.Key.StartsWith("auto:", StringComparison.Ordinal);
                 // Substring(5) removes the five characters of the auto: prefix to get the table
