@@ -110,7 +110,6 @@ namespace WelvoLin.Cpm.Tests
                 File.Copy(Sample("schedule.bimsched.json"), Path.Combine(Data, "schedule.bimsched.json"));
                 var p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", "mcp", "server.py")}\" \"{Data}\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => p.Kill();
                 return link = p.StandardOutput.ReadLine();
             }
         }

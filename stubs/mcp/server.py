@@ -7,8 +7,9 @@
 - submit_bim_model: keeps the model in DATA_DIR/models and answers what it computed from it.
 - get_bim_schedule: answers the newest schedule (kind cpm-bim-schedule) put into DATA_DIR.
 A self-signed certificate for localhost is made at start and trusted for Mono (cert-sync --user).
+It ends with the program that started it.
 """
-import glob, json, os, ssl, subprocess, sys, time
+import glob, json, os, ssl, subprocess, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 DATA = os.path.abspath(sys.argv[1])
@@ -94,6 +95,14 @@ class Handler(BaseHTTPRequestHandler):
         pass
 
 
+def watch(parent=os.getppid()):
+    """Ends with the program that started it."""
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
+threading.Thread(target=watch, daemon=True).start()
 server = ThreadingHTTPServer(("localhost", 0), Handler)
 context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
 context.load_cert_chain(CERT, KEY)
