@@ -28,8 +28,8 @@ namespace Autodesk.Revit.DB
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
-    public enum WallKind { Basic, Curtain, Stacked }
-    public enum WallFunction { Interior, Exterior, Foundation, Retaining, Soffit, CoreShaft }
+    public enum WallKind { Basic, Curtain }
+    public enum WallFunction { Interior, Exterior }
 
     public class ElementId : IEquatable<ElementId>
     {

@@ -70,9 +70,9 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels(string tabName) => tabs[tabName];
     }
 
-    [Flags] public enum TaskDialogCommonButtons { None = 0, Ok = 1, Cancel = 8, Close = 32 }
-    public enum TaskDialogCommandLinkId { CommandLink1 = 1, CommandLink2, CommandLink3, CommandLink4 }
-    public enum TaskDialogResult { None, Ok, Cancel, Close, CommandLink1, CommandLink2, CommandLink3, CommandLink4 }
+    [Flags] public enum TaskDialogCommonButtons { None = 0, Cancel = 8 }
+    public enum TaskDialogCommandLinkId { CommandLink1 = 1, CommandLink2 }
+    public enum TaskDialogResult { Cancel, Close, CommandLink1, CommandLink2 }
 
     /// <summary>Prints its text and numbered command links; with links it reads the chosen number
     /// from standard input, and an empty line or the end of input is Cancel.</summary>
