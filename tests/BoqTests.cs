@@ -16,12 +16,13 @@ namespace WelvoLin.Cpm.Tests
         }
 
         [Fact]
-        public void FormAppliesATableToTheSelectionLeavingLinkedSizesOutAndClears()
+        public void FormAppliesATableToPickedElementsLeavingLinkedSizesOutAndClears()
         {
             UIApplication ui = Rig.Open(Rig.Sample("model.json"));
-            ui.ActiveUIDocument.Selection.SetElementIds(new[] { new ElementId(100), new ElementId(101) });
             Rig.When<BoqForm>(f =>
             {
+                Rig.Button(f, "เลือกองค์ประกอบ…").PerformClick();
+                Assert.Equal(new[] { new ElementId(100), new ElementId(101) }, ui.ActiveUIDocument.Selection.GetElementIds());
                 ComboBox tables = Rig.All<ComboBox>(f).First();
                 Assert.Equal("07 42 13  ·  Metal Sheet Wall", tables.Items[4]);
                 tables.SelectedIndex = 4;
@@ -46,7 +47,7 @@ namespace WelvoLin.Cpm.Tests
                 Assert.Null(BoqCatalog.Get(El(ui, 101)));
                 f.Close();
             });
-            Rig.Run(new CmdBoq(), ui, "");
+            Rig.Run(new CmdBoq(), ui, "100 101\n");
         }
 
         static string[] Rows(ListView sum) => sum.Items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
