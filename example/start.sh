@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
 # Starts the add-in as a user would: builds if needed, starts the MCP stand-in with the sample schedule in
 # its folder, and runs the example host on the sample model (under $DISPLAY, or Xvfb when there is none).
-# Settings and the stand-in's trusted certificate live in .run/, never in the user's own settings.
+# Settings and the stand-in's trusted certificate live in .run/, never in the user's own settings; the
+# certificate an earlier start trusted is cleared first, so only the one the stand-in makes now is trusted.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 run="$PWD/.run"
 mkdir -p "$run/mcp"
+rm -rf "$run/config/.mono"
 export XDG_CONFIG_HOME="$run/config" LANG="${LANG:-C.UTF-8}"
 dotnet build example -nologo -v q >/dev/null
 cp example/schedule.bimsched.json "$run/mcp/"
