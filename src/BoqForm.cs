@@ -54,7 +54,8 @@ namespace WelvoLin.Cpm
                 // If the embedded icon cannot be decoded, the empty catch leaves the default form
                 // icon.
                 using (MemoryStream ic = new MemoryStream(Convert.FromBase64String(ico)))
-                    Icon = Icon.FromHandle(new Bitmap(ic).GetHicon());
+                using (Bitmap bmp = new Bitmap(ic))
+                    Icon = Icon.FromHandle(bmp.GetHicon());
             }
             catch { }
 
@@ -305,6 +306,7 @@ namespace WelvoLin.Cpm
             // false for an element that cannot store the data, which the count then shows as a
             // partial result.
             int n = Write(t => BoqCatalog.Set(doc.GetElement(t), cur.Key, o), "กำหนดรายการ BOQ");
+            if (n < 0) return;
             status.ForeColor = n == sel.Count ? Green : Orange;
             status.Text = n == sel.Count ? $"กำหนด {cur.Label} ให้ {n} ชิ้นแล้ว" : $"กำหนดได้ {n} จาก {sel.Count} ชิ้น (องค์ประกอบบางชนิดเก็บข้อมูลเพิ่มไม่ได้)";
             // Reloading reads the entries back from the model, so the form shows what was actually
@@ -316,6 +318,7 @@ namespace WelvoLin.Cpm
         {
             if (sel.Count == 0) return;
             int n = Write(t => BoqCatalog.Set(doc.GetElement(t), null, null), "ล้างรายการ BOQ");
+            if (n < 0) return;
             status.ForeColor = Green;
             status.Text = $"ล้างรายการ BOQ {n} ชิ้นแล้ว";
             LoadSelection(sel);
@@ -324,8 +327,7 @@ namespace WelvoLin.Cpm
         int Write(Func<ElementId, bool> act, string name)
         {
             // On an exception the transaction is disposed without Commit and its changes are
-            // rolled back, yet done may already be above zero; the callers then overwrite the
-            // error text with their own count.
+            // rolled back; -1 then tells the callers to keep the error text instead of a count.
             int done = 0;
             try
             {
@@ -341,6 +343,7 @@ namespace WelvoLin.Cpm
             {
                 status.ForeColor = Orange;
                 status.Text = name + " ไม่สำเร็จ: " + ex.Message;
+                done = -1;
             }
             return done;
         }

@@ -43,10 +43,13 @@ public static class Mcp
 
         // บางเซิร์ฟเวอร์คืน SSE ("event: ...\ndata: {...}") — ดึง JSON จากบรรทัด data
         var payload = raw.TrimStart();
-        // For an event-stream reply, the text after every "data:" line is joined, so a JSON body
-        // split over several data lines is put back together.
+        // For an event-stream reply, the text after each event's "data:" lines is joined, so a JSON
+        // body split over several data lines is put back together. The result comes in the last
+        // event; notifications and progress events streamed before it are passed over.
         if (payload.StartsWith("event:") || payload.StartsWith("data:"))
-            payload = string.Concat(payload.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l[5..].Trim()));
+            payload = payload.Replace("\r\n", "\n").Split(new[] { "\n\n" }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(ev => string.Concat(ev.Split('\n').Where(l => l.StartsWith("data:")).Select(l => l[5..].Trim())))
+                .LastOrDefault(d => d.Length > 0) ?? "";
 
         JsonDocument doc;
         // Any reply that isn't JSON, such as an HTML error page, is reported with its HTTP status

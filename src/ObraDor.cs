@@ -82,7 +82,7 @@ namespace WelvoLin.Cpm
             {
                 // If no link is configured, the settings form opens first. Cancelling it aborts
                 // the command instead of sending without a link.
-                if (!Mcp.Ready && new SettingsForm().ShowDialog() != DialogResult.OK) return Result.Failed;
+                if (!Mcp.Ready) using (SettingsForm f = new SettingsForm()) if (f.ShowDialog() != DialogResult.OK) return Result.Failed;
                 // If the MCP call throws, how is changed to 2 so the flow drops into the save-file
                 // branch below. The user then gets a file export instead of losing the collected
                 // model. On success the command returns before reaching that branch.
@@ -100,7 +100,7 @@ namespace WelvoLin.Cpm
                 // Written with a UTF-8 encoding that omits the byte-order mark, so the file starts
                 // directly with the JSON text. Thai names in the model stay readable, and the file
                 // carries no leading BOM bytes for the importing app to skip.
-                File.WriteAllText(dlg.FileName, bm.Json, new UTF8Encoding(false));
+                File.WriteAllText(dlg.FileName, BimExport.ToJson(bm, Target), new UTF8Encoding(false));
                 Box.Info("บันทึกแล้ว: " + dlg.FileName + "\nเปิด " + App + " → " + ImportPath);
                 return Result.Succeeded;
             }
@@ -170,7 +170,7 @@ namespace WelvoLin.Cpm
             {
                 if (how == 1)
                 {
-                    if (!Mcp.Ready && new SettingsForm().ShowDialog() != DialogResult.OK) return null;
+                    if (!Mcp.Ready) using (SettingsForm f = new SettingsForm()) if (f.ShowDialog() != DialogResult.OK) return null;
                     json = Mcp.Call("get_bim_schedule", "{}");
                 }
                 else if (how == 2)

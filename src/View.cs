@@ -52,7 +52,7 @@ namespace WelvoLin.Cpm
             AutoSizeMode = AutoSizeMode.GrowAndShrink; Padding = new Padding(14);
             // If the embedded image fails to decode or convert, the form keeps the default icon
             // and still opens.
-            try { using (var s = new System.IO.MemoryStream(Convert.FromBase64String(ICON))) Icon = Icon.FromHandle(new Bitmap(s).GetHicon()); }
+            try { using (var s = new System.IO.MemoryStream(Convert.FromBase64String(ICON))) using (var b = new Bitmap(s)) Icon = Icon.FromHandle(b.GetHicon()); }
             catch (Exception) { /* embedded logo optional */ }
 
             var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };

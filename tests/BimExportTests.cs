@@ -44,7 +44,7 @@ namespace WelvoLin.Cpm.Tests
             using (JsonDocument d = JsonDocument.Parse(File.ReadAllText(path)))
             {
                 JsonElement root = d.RootElement;
-                Assert.Equal(("cpm-bim-model", 2), (root.GetProperty("kind").GetString(), root.GetProperty("version").GetInt32()));
+                Assert.Equal(("cpm-bim-model", 2, "cpm"), (root.GetProperty("kind").GetString(), root.GetProperty("version").GetInt32(), root.GetProperty("target").GetString()));
                 Assert.Equal(new[] { "L1|footing", "L1|wall", "L1|column", "L2|slab", "L2|beam" },
                     root.GetProperty("groups").EnumerateArray().Select(g => g.GetProperty("level").GetString() + "|" + g.GetProperty("cat").GetString()));
                 Assert.Equal(new[]

@@ -1,6 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for the personal MCP link's server, which can't be had here: HTTPS on localhost, JSON-RPC 2.0
-`tools/call` as the add-in's Mcp.Call sends it, answered as a Streamable-HTTP server does.
+`tools/call` as the add-in's Mcp.Call sends it, answered as a Streamable-HTTP server does (to a client that
+accepts an event stream: a log notification, then the result).
 
     python3 server.py DATA_DIR      prints the link (https://localhost:PORT/mcp) as its first line
 
@@ -75,7 +76,9 @@ class Handler(BaseHTTPRequestHandler):
             reply = {"jsonrpc": "2.0", "id": req.get("id"), "error": {"code": e.code, "message": e.message}}
         body = json.dumps(reply, ensure_ascii=False)
         sse = "text/event-stream" in self.headers.get("Accept", "")
-        self.send(200, "text/event-stream" if sse else "application/json", f"event: message\ndata: {body}\n\n" if sse else body)
+        log = json.dumps({"jsonrpc": "2.0", "method": "notifications/message", "params": {"level": "info", "data": str(req.get("method"))}})
+        self.send(200, "text/event-stream" if sse else "application/json",
+                  f"event: message\ndata: {log}\n\nevent: message\ndata: {body}\n\n" if sse else body)
 
     def do_GET(self):
         self.page(404, "Not Found")
