@@ -107,7 +107,7 @@ namespace WelvoLin.Cpm
         }
     }
 
-    // ------------------------------------------------------------ 1) ส่งโมเดลไปวางแผน (CPM Studio)
+    // ------------------------------------------------------------ ส่งโมเดลไปวางแผน (CPM Studio)
     [Transaction(TransactionMode.ReadOnly)]
     public class CmdSend : SendBase
     {
@@ -117,7 +117,7 @@ namespace WelvoLin.Cpm
         protected override string ImportPath { get { return "วางแผนด้วย AI → นำเข้าไฟล์โมเดล (.json)"; } }
     }
 
-    // ------------------------------------------------------------ 3) ส่งโมเดลไป BOQ Studio
+    // ------------------------------------------------------------ ส่งโมเดลไป BOQ Studio
     [Transaction(TransactionMode.ReadOnly)]
     public class CmdSendBoq : SendBase
     {
@@ -127,7 +127,7 @@ namespace WelvoLin.Cpm
         protected override string ImportPath { get { return "แบบก่อสร้าง → ถอดปริมาณด้วย AI → นำเข้าไฟล์โมเดล (.json)"; } }
     }
 
-    // ------------------------------------------------------------ 2) โชว์แผน (4D)
+    // ------------------------------------------------------------ โชว์แผน (4D)
     [Transaction(TransactionMode.Manual)]
     public class Cmd4D : IExternalCommand
     {
@@ -214,7 +214,7 @@ namespace WelvoLin.Cpm
         }
     }
 
-    // ------------------------------------------------------------ 4) ถอดปริมาณ (BOQ)
+    // ------------------------------------------------------------ ถอดปริมาณ (BOQ)
     [Transaction(TransactionMode.Manual)]
     public class CmdBoq : IExternalCommand
     {
@@ -238,7 +238,7 @@ namespace WelvoLin.Cpm
     [Transaction(TransactionMode.Manual)]
     public class CmdBoqSum : CmdBoq { protected override bool Summary { get { return true; } } }
 
-    // ------------------------------------------------------------ 6) เกี่ยวกับ / ตั้งค่า MCP
+    // ------------------------------------------------------------ เกี่ยวกับ / ตั้งค่า MCP
     [Transaction(TransactionMode.ReadOnly)]
     public class CmdAbout : IExternalCommand
     {

@@ -57,7 +57,7 @@ namespace WelvoLin.Cpm
 
             var panel = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false };
 
-            // section 1 — MCP link
+            // MCP link
             panel.Controls.Add(new Label { Text = "ลิงก์ MCP ส่วนตัว", Font = Theme.Bold, ForeColor = Theme.Ink, AutoSize = true });
             panel.Controls.Add(new Label { Text = "คัดลอกจาก BOQ Studio (ถอดปริมาณด้วย AI) หรือ CPM Studio (วางแผนด้วย AI → ข้อ 1) — ลิงก์เดียวกัน · เว้นว่าง = ใช้การบันทึก/เปิดไฟล์ .json",
                 Font = Theme.Body, AutoSize = true, MaximumSize = new Size(520, 0), ForeColor = Color.DimGray, Margin = new Padding(0, 2, 0, 6) });
