@@ -27,7 +27,7 @@ public static partial class BimExport
         Material mat = MaterialOf(doc, e) ?? MaterialOf(doc, doc.GetElement(e.GetTypeId()));
         return new BimItem
         {
-            Name = TypeName(doc, e), Material = mat?.Name ?? "", Extrusion = Exterior(e) ? 1 : 0,
+            Name = TypeName(doc, e), Material = mat?.Name ?? "", Exterior = Exterior(e) ? 1 : 0,
             Width = s[0], Depth = s[1], Height = s[2], Len = len, Area = area, Volume = vol,
             // ความหนา: ผนัง = ความหนาผนัง, พื้น/หลังคา = ความหนา, นอกนั้น = ด้านที่เล็กที่สุด
             Thickness = e is Wall ? s[0] : slab ? s[2] : s.Where(v => v > 0).DefaultIfEmpty(0).Min(),

@@ -209,8 +209,8 @@ public static partial class BimExport
                 BimItem d = Dims(doc, e, cat, vol, area);
                 // Sizes are rounded to centimetres in the key, so 0.304 and 0.296 m both give 30
                 // and merge, and the first element's exact sizes are kept.
-                string ik = d.Name + "|" + d.Material + "|" + d.Extrusion + "|" + Math.Round(d.Width * 100) + "|" + Math.Round(d.Depth * 100) + "|" + Math.Round(d.Height * 100);
-                if (!g.Items.TryGetValue(ik, out BimItem it)) g.Items[ik] = it = new BimItem { Name = d.Name, Material = d.Material, Extrusion = d.Extrusion, Width = d.Width, Depth = d.Depth, Height = d.Height, Thickness = d.Thickness };
+                string ik = d.Name + "|" + d.Material + "|" + d.Exterior + "|" + Math.Round(d.Width * 100) + "|" + Math.Round(d.Depth * 100) + "|" + Math.Round(d.Height * 100);
+                if (!g.Items.TryGetValue(ik, out BimItem it)) g.Items[ik] = it = new BimItem { Name = d.Name, Material = d.Material, Exterior = d.Exterior, Width = d.Width, Depth = d.Depth, Height = d.Height, Thickness = d.Thickness };
                 // Thickness keeps the smallest seen across merged elements.
                 it.Quantity++; it.Area += d.Area; it.Volume += d.Volume; it.Len += d.Len; it.Thickness = Math.Min(it.Thickness, d.Thickness);
             }
@@ -264,7 +264,7 @@ public static partial class BimExport
                     w.WriteString("name", it.Name); w.WriteString("mat", it.Material); w.WriteNumber("n", it.Quantity);
                     w.WriteNumber("a", it.Width); w.WriteNumber("b", it.Depth); w.WriteNumber("c", it.Height);
                     w.WriteNumber("area", Math.Round(it.Area, 3)); w.WriteNumber("vol", Math.Round(it.Volume, 3)); w.WriteNumber("len", Math.Round(it.Len, 3));
-                    w.WriteNumber("z", it.Thickness); w.WriteNumber("ext", it.Extrusion);
+                    w.WriteNumber("z", it.Thickness); w.WriteNumber("ext", it.Exterior);
                     w.WriteEndObject();
                 }
                 w.WriteEndArray();

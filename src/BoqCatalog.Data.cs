@@ -35,7 +35,7 @@ namespace WelvoLin.Cpm
                             Data = f.TryGetProperty("data", out JsonElement d) ? Val(d) : null,
                             Cnt = Flag(f, "cnt"), NotApplicable = Flag(f, "notApplicable"), Nominal = Text(f, "nominal"),
                             Dependencies = Strings(f, "dependencies"),
-                            Counts = f.TryGetProperty("counts", out JsonElement c) ? c.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetInt32()) : null,
+                            ListIndex = f.TryGetProperty("listIndex", out JsonElement c) ? c.EnumerateObject().ToDictionary(p => p.Name, p => p.Value.GetInt32()) : null,
                         });
                     tables.Add(table);
                 }

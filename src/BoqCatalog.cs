@@ -44,7 +44,7 @@ namespace WelvoLin.Cpm
         }
 
         /// <summary>รายการชนิดของช่อง f — ไม่อิงช่องอื่น → Options (หรือ null ถ้า NotApplicable),
-        /// อิงช่องอื่น (Dependencies) → หาดัชนีใน Counts จากค่าช่องที่อิง: ติดลบ → null,
+        /// อิงช่องอื่น (Dependencies) → หาดัชนีใน ListIndex จากค่าช่องที่อิง: ติดลบ → null,
         /// ไม่พบ → Options</summary>
         public static List<string> Options(CatTable t, CatField f, IDictionary<string, object> row)
         {
@@ -57,7 +57,7 @@ namespace WelvoLin.Cpm
             int i;
             // A negative index means the field has no choices for this combination. A key that is
             // not listed falls back to Options.
-            return f.Counts.TryGetValue(key, out i) ? (i < 0 ? null : Lists[i]) : f.Options;
+            return f.ListIndex.TryGetValue(key, out i) ? (i < 0 ? null : Lists[i]) : f.Options;
         }
 
         /// <summary>ค่าช่อง → ข้อความสำหรับใส่เซลล์ (เลขกลมได้)</summary>
@@ -190,15 +190,15 @@ namespace WelvoLin.Cpm
             double bl = 0, bw = 0, bh = 0;
             if (b != null) { bl = FeetToMeters(b.Max.X - b.Min.X); bw = FeetToMeters(b.Max.Y - b.Min.Y); bh = FeetToMeters(b.Max.Z - b.Min.Z); }
 
-            // Example: a 6 m by 0.3 m footprint gives L = 6 and W = 0.3. H starts as the larger of
-            // L and the box height, and it is written to "LEN", not "H".
-            double L = Math.Max(bl, bw), W = Math.Min(bl, bw), H = Math.Max(L, bh);
+            // Example: a 6 m by 0.3 m footprint gives L = 6 and W = 0.3. Len starts as the larger of
+            // L and the box height, and it is written to "LEN".
+            double L = Math.Max(bl, bw), W = Math.Min(bl, bw), Len = Math.Max(L, bh);
             if (e.Location is LocationCurve lc && lc.Curve != null)
             {
                 double len = FeetToMeters(lc.Curve.Length);
                 // A curve-based element takes its length from the location curve rather than the
                 // bounding box. A zero-length curve keeps the box values.
-                if (len > 0) { L = len; H = Math.Max(len, bh); }
+                if (len > 0) { L = len; Len = Math.Max(len, bh); }
             }
             if (e is Wall wall) W = FeetToMeters(wall.Width);
 
@@ -207,7 +207,7 @@ namespace WelvoLin.Cpm
             // The "H" key defaults to the box height. A positive value of this parameter replaces
             // it, converted from internal feet.
             if (p != null && p.HasValue && p.AsDouble() > 0) h = FeetToMeters(p.AsDouble());
-            m["L"] = Math.Round(L, 2); m["W"] = Math.Round(W, 2); m["H"] = Math.Round(h, 2); m["LEN"] = Math.Round(H, 2);
+            m["L"] = Math.Round(L, 2); m["W"] = Math.Round(W, 2); m["H"] = Math.Round(h, 2); m["LEN"] = Math.Round(Len, 2);
 
             double sl = 0;                                                             // ความลาด (องศา)
             Parameter s = e.get_Parameter(BuiltInParameter.RAMP_ATTR_SLOPE);

@@ -7,12 +7,12 @@ public sealed class CatField
 {
     /// <summary>
     /// Key, Label, Type and Geometry describe one field; Options and Data hold its choices and
-    /// payload.
+    /// default value.
     /// </summary>
     public string Key, Label, Type, Geometry; public List<string> Options = new(); public object Data;
     public bool Cnt; public bool NotApplicable; public string Nominal;
     /// <summary>
-    /// OptionList, Dependencies and Counts start null, unlike Options.
+    /// OptionList, Dependencies and ListIndex start null, unlike Options.
     /// </summary>
-    public List<string> OptionList, Dependencies; public Dictionary<string, int> Counts;
+    public List<string> OptionList, Dependencies; public Dictionary<string, int> ListIndex;
 }

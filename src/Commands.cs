@@ -270,7 +270,7 @@ namespace WelvoLin.Cpm
     public sealed class BimItem
     {
         public string Name, Material;
-        public int Quantity, Extrusion;
+        public int Quantity, Exterior;
         public double Width, Depth, Height;
         public double Area, Volume, Len, Thickness;
     }

@@ -77,10 +77,10 @@ namespace WelvoLin.Cpm.Tests
         }
 
         [Fact]
-        public void OptionsFollowDependenciesThroughCountsIntoLists()
+        public void OptionsFollowDependenciesThroughListIndexIntoLists()
         {
             var size = new CatField { Key = "size", Type = "sel", Options = { "any" }, Dependencies = new List<string> { "grade", "n" },
-                                      Counts = new Dictionary<string, int> { ["A\x01" + "2"] = 1, ["B\x01" + "2"] = -1 } };
+                                      ListIndex = new Dictionary<string, int> { ["A\x01" + "2"] = 1, ["B\x01" + "2"] = -1 } };
             var t = new CatTable { Fields = { new CatField { Key = "grade" }, new CatField { Key = "n", Data = 2.0 }, size } };
             Assert.Same(BoqCatalog.Lists[1], BoqCatalog.Options(t, size, new Dictionary<string, object> { ["grade"] = "A" }));
             Assert.Null(BoqCatalog.Options(t, size, new Dictionary<string, object> { ["grade"] = "B" }));
