@@ -27,8 +27,8 @@ namespace WelvoLin.Cpm
         {
             // Only numbers and strings are kept. Any other JSON kind gives null, and Get then
             // drops that entry.
-            return v.ValueKind == JsonValueKind.Number ? (object)v.GetDouble()
-                 : v.ValueKind == JsonValueKind.String ? (object)v.GetString() : null;
+            return v.ValueKind == JsonValueKind.Number ? v.GetDouble()
+                 : v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         }
 
         public static CatTable Table(string k)

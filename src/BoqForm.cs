@@ -136,8 +136,8 @@ namespace WelvoLin.Cpm
             {
                 // When the first element has no entry, cur, row and geoOn stay as they were, so
                 // the last chosen table and values remain ready to apply to the new selection.
-                cur = BoqCatalog.Table(val.Value.Item1);
-                row = val.Value.Item2;
+                cur = BoqCatalog.Table(val.Value.tbl);
+                row = val.Value.row;
                 geoOn.Clear();
                 foreach (CatField f in cur.Fields)
                     if (f.Geometry != null)
@@ -145,7 +145,7 @@ namespace WelvoLin.Cpm
             }
             // Elements without an entry count as an empty key here, so a mix of assigned and
             // unassigned elements also reports that the entries differ.
-            int same = sel.Select(id => { var v = BoqCatalog.Get(doc.GetElement(id)); return (v != null ? v.Value.Item1 : null) ?? ""; }).Distinct().Count();
+            int same = sel.Select(id => { var v = BoqCatalog.Get(doc.GetElement(id)); return v?.tbl ?? ""; }).Distinct().Count();
             selInfo.Text = sel.Count == 0
                 ? "ยังไม่ได้เลือกองค์ประกอบ — กด \"เลือกองค์ประกอบ…\""
                 : $"เลือก {sel.Count} ชิ้น · {one.Category.Name} · {one.Name}" + (same > 1 ? " · รายการต่างกัน" : val != null ? " · " + cur.Label : "");
@@ -231,7 +231,7 @@ namespace WelvoLin.Cpm
                 // If the stored value is not among the current options, the first option is
                 // written back into row so that Out and later option lists see the value the combo
                 // shows.
-                if (at < 0 && (at = 0) >= 0) row[f.Key] = opts[0]; // ค่าไม่อยู่ในตัวเลือก → เริ่มที่ตัวแรก
+                if (at < 0) { at = 0; row[f.Key] = opts[0]; } // ค่าไม่อยู่ในตัวเลือก → เริ่มที่ตัวแรก
                 cb.SelectedIndex = at;
                 // Render is posted with BeginInvoke rather than called directly because it clears
                 // and disposes the combo whose event is still running; a change here can also
@@ -268,7 +268,7 @@ namespace WelvoLin.Cpm
                         // Unlinking keeps the measured value as the starting number when it is
                         // positive, for example 2.4 stays 2.4; a measured 0 falls back to f.Data
                         // so the box is not filled with a zero.
-                        if (c.Checked) row.Remove(f.Key); else row[f.Key] = g > 0 ? (object)g : f.Data;
+                        if (c.Checked) row.Remove(f.Key); else row[f.Key] = g > 0 ? g : f.Data;
                         BeginInvoke(new Action(Render));
                     };
                     box.Controls.Add(c);
@@ -292,7 +292,7 @@ namespace WelvoLin.Cpm
                 if (f.Cnt || (f.Geometry != null && (geoOn.TryGetValue(f.Key, out bool g) ? g : true))) continue;
                 if (f.Type == "sel" && BoqCatalog.Options(cur, f, row) == null) continue;
                 object v = BoqCatalog.Value(f, row);
-                if (v == null || (v is string && ((string)v).Length == 0)) continue;
+                if (v == null || (v is string str && str.Length == 0)) continue;
                 r[f.Key] = v;
             }
             return r;
@@ -354,20 +354,19 @@ namespace WelvoLin.Cpm
             sum.BeginUpdate();
             sum.Items.Clear();
             var agg = new Dictionary<string, List<ElementId>>();
-            foreach (var pair in BimExport.Walk(doc))
+            foreach ((Element e, string grp) in BimExport.Walk(doc))
             {
-                Element e = pair.Item1; string grp = pair.Item2;
                 var b = BoqCatalog.Get(e);
                 // Entries assigned by hand take priority; automatic classification is tried only
                 // for elements that have none, so an assigned entry always overrides an automatic
                 // one.
-                string key = b != null ? b.Value.Item1 : null;
+                string key = b?.tbl;
                 if (key == null)
                 {
                     var a = BoqCatalog.Auto(e, grp, BimExport.TypeName(doc, e) + " " + e.Name + " " + e.Category.Name);
                     // The auto: prefix keeps automatic groups apart from hand-assigned groups of
                     // the same table, so one table can show two rows with different sources.
-                    if (a != null) key = "auto:" + a.Value.Item1;
+                    if (a != null) key = "auto:" + a.Value.tbl;
                 }
                 if (key == null) continue;
                 List<ElementId> rows;
@@ -383,9 +382,8 @@ namespace WelvoLin.Cpm
                 // key back.
                 CatTable t = BoqCatalog.Table(auto ? kv.Key.Substring(5) : kv.Key);
                 // A key with no matching table is shown as its raw key rather than dropped.
-                ListViewItem it = new ListViewItem(new[] { (t != null ? t.Label : null) ?? kv.Key, auto ? "จากหมวด/ชื่อ" : "กำหนดเอง", kv.Value.Count + " ชิ้น" })
-                { Tag = kv.Value, ForeColor = auto ? Orange : Theme.Ink };
-                sum.Items.Add(it);
+                sum.Items.Add(new ListViewItem(new[] { t?.Label ?? kv.Key, auto ? "จากหมวด/ชื่อ" : "กำหนดเอง", kv.Value.Count + " ชิ้น" })
+                { Tag = kv.Value, ForeColor = auto ? Orange : Theme.Ink });
             }
             if (sum.Items.Count == 0)
                 sum.Items.Add(new ListViewItem(new[] { "ยังไม่มีองค์ประกอบที่มีรายการ BOQ", "", "" }) { ForeColor = Mute });
