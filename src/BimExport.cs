@@ -153,12 +153,12 @@ public static partial class BimExport
         };
         var groups = new Dictionary<string, BimGroup>();
         // Truss ที่มี BOQ (หรือเปิด auto) → ชิ้นส่วนของ truss ไม่นับเป็นแถว BOQ หรือรายการขนาดแยก
-        var tubes = new HashSet<long>();
+        var trussMembers = new HashSet<long>();
         // This must run before the element walk so membership is known when each member is
         // reached.
-        foreach (Truss u in new FilteredElementCollector(doc).OfClass(typeof(Truss)).Cast<Truss>())
-            if (BoqCatalog.Get(u) != null || Settings.Auto)
-                foreach (ElementId id in u.Members) tubes.Add(id.Value);
+        foreach (Truss truss in new FilteredElementCollector(doc).OfClass(typeof(Truss)).Cast<Truss>())
+            if (BoqCatalog.Get(truss) != null || Settings.Auto)
+                foreach (ElementId id in truss.Members) trussMembers.Add(id.Value);
         foreach ((Element e, string cat) in Walk(doc))
         {
             string level = LevelOf(doc, e)?.Name;
@@ -186,10 +186,10 @@ public static partial class BimExport
             g.Volume += vol; g.Area += area;
             // Members of a truss that has a BOQ row, or of any truss when auto mode is on, get
             // neither a BOQ row nor a size item, but still add to the group totals and ids.
-            bool isTube = tubes.Contains(e.Id.Value);
+            bool isTrussMember = trussMembers.Contains(e.Id.Value);
             string tn = TypeName(doc, e);
             // BOQ จากชิ้น → BOQ อัตโนมัติ → ไม่มี BOQ
-            (string Tbl, Dictionary<string, object> Row)? boq = isTube ? null :
+            (string Tbl, Dictionary<string, object> Row)? boq = isTrussMember ? null :
                 BoqCatalog.Get(e) ?? BoqCatalog.Auto(e, cat, tn + " " + e.Name + " " + e.Category.Name);
             if (boq != null)
             {
@@ -204,7 +204,7 @@ public static partial class BimExport
                     model.Rows[gk2] = row = new BimRow { TableKey = boq.Value.Tbl, Level = level, Name = tn, Row = cmp };
                 row.Quantity++;
             }
-            else if (!isTube)
+            else if (!isTrussMember)
             {
                 BimItem d = Dims(doc, e, cat, vol, area);
                 // Sizes are rounded to centimetres in the key, so 0.304 and 0.296 m both give 30
